@@ -5,6 +5,8 @@ internal static class ApplicationConfiguration
         // SetCompatibleTextRenderingDefault throws if a window already exists.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }
