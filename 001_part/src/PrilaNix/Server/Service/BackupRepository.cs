@@ -67,7 +67,7 @@ public sealed class BackupRepository(ServerOptions options)
     public Task<bool> ActivateAsync(string serial, string id, CancellationToken ct) =>
         ChangeAsync(state =>
         {
-            var configuration = state.Configurations.FirstOrDefault(c => c.Id == id && c.SerialNumber == serial);
+            var configuration = FindConfiguration(state, serial, id);
             if (configuration is null)
                 return false;
             UpdateMachine(state, serial, machine => machine with { ActiveConfigurationId = id, ActiveContentHash = configuration.ContentHash });
@@ -83,7 +83,7 @@ public sealed class BackupRepository(ServerOptions options)
         }, ct);
 
     public Task<string?> GetPackagePathAsync(string serial, string id, CancellationToken ct) =>
-        ReadAsync(state => state.Configurations.Any(c => c.Id == id && c.SerialNumber == serial) ? PackagePath(id) : null, ct);
+        ReadAsync(state => FindConfiguration(state, serial, id) is null ? null : PackagePath(id), ct);
 
     public Task HeartbeatAsync(string serial, AgentHeartbeatRequest request, CancellationToken ct) =>
         ChangeAsync(state => UpdateMachine(state, serial, machine => machine with
@@ -134,6 +134,9 @@ public sealed class BackupRepository(ServerOptions options)
             throw new InvalidDataException("The manifest is not valid: " + ex.Message, ex);
         }
     }
+
+    private static ConfigurationSummary? FindConfiguration(State state, string serial, string id) =>
+        state.Configurations.FirstOrDefault(c => c.Id == id && c.SerialNumber == serial);
 
     private static MachineSummary? FindMachine(State state, string serial) =>
         state.Machines.FirstOrDefault(m => m.SerialNumber == serial);
