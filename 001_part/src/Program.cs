@@ -13,9 +13,10 @@ var serverOptions = builder.Configuration.GetSection("PrilaNix").Get<ServerOptio
 serverOptions.DataDirectory = Path.GetFullPath(Environment.ExpandEnvironmentVariables(serverOptions.DataDirectory));
 builder.Services.AddSingleton(serverOptions);
 builder.Services.AddSingleton<BackupRepository>();
-// This caps multipart bodies at 536,870,912 bytes (512 MiB). Larger uploads fail while the form is
-// being read.
+// This caps multipart bodies, and Kestrel's request bodies, at 536,870,912 bytes (512 MiB). Larger
+// uploads fail while the form is being read.
 builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = 512L * 1024 * 1024);
+builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = 512L * 1024 * 1024);
 builder.Logging.AddProvider(new FileLoggerProvider(Path.Combine(serverOptions.DataDirectory, "logs")));
 
 var app = builder.Build();

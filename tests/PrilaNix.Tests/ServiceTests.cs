@@ -40,8 +40,10 @@ public sealed class ServiceTests : IDisposable
     [Fact]
     public async Task UploadsByAdminAndAgentAppearInTheLists()
     {
-        var older = await StoreAsync("SN-1", admin: true, day: 1);
-        var newer = await StoreAsync("SN-1", admin: false, day: 2);
+        // On Kestrel, whose own body limit applies, with packages above its 30 MB default.
+        _factory.UseKestrel(0);
+        var older = await StoreAsync("SN-1", admin: true, day: 1, padding: 40 << 20);
+        var newer = await StoreAsync("SN-1", admin: false, day: 2, padding: 40 << 20);
 
         var machine = Assert.Single(await Admin().GetFromJsonAsync<List<MachineSummary>>("api/admin/machines") ?? []);
         Assert.Equal(("SN-1", "PLC-SN-1"), (machine.SerialNumber, machine.MachineName));
@@ -152,9 +154,9 @@ public sealed class ServiceTests : IDisposable
         return client;
     }
 
-    private async Task<ConfigurationSummary> StoreAsync(string serial, bool admin = false, int day = 1)
+    private async Task<ConfigurationSummary> StoreAsync(string serial, bool admin = false, int day = 1, int padding = 0)
     {
-        var response = await UploadAsync(admin ? Admin() : Agent(), admin ? "admin" : "agent", serial, Package(serial, day));
+        var response = await UploadAsync(admin ? Admin() : Agent(), admin ? "admin" : "agent", serial, Package(serial, day, padding));
         return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<ConfigurationSummary>())!;
     }
 
@@ -166,13 +168,17 @@ public sealed class ServiceTests : IDisposable
         return client.PostAsync($"api/{side}/machines/{serial}/configurations", form);
     }
 
-    private static byte[] Package(string serial, int day)
+    private static byte[] Package(string serial, int day, int padding = 0)
     {
         var manifest = new ConfigurationManifest(1, serial, "PLC-" + serial, new DateTimeOffset(2026, 12, day, 0, 0, 0, TimeSpan.Zero), "manual", "hash-" + day, []);
         using var memory = new MemoryStream();
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
-        using (var entry = zip.CreateEntry("manifest.json").Open())
-            JsonSerializer.Serialize(entry, manifest, JsonSerializerOptions.Web);
+        {
+            using (var entry = zip.CreateEntry("manifest.json").Open())
+                JsonSerializer.Serialize(entry, manifest, JsonSerializerOptions.Web);
+            using (var entry = zip.CreateEntry("padding.bin", CompressionLevel.NoCompression).Open())
+                entry.Write(new byte[padding]);
+        }
         return memory.ToArray();
     }
 }
