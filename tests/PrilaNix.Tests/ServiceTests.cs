@@ -9,7 +9,8 @@ using PrilaNix.Core;
 namespace PrilaNix.Tests;
 
 /// <summary>
-/// Runs the service's Program.cs in memory over a temporary DataDirectory, with the shipped keys.
+/// Runs the service's Program.cs over a temporary DataDirectory, with the shipped keys: in memory,
+/// except where a test puts it on Kestrel.
 /// </summary>
 public sealed class ServiceTests : IDisposable
 {
