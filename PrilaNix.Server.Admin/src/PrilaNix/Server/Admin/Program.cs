@@ -11,6 +11,6 @@ internal static class Program
     {
         // This must run before any window is created.
         ApplicationConfiguration.Initialize();
-        Application.Run(new Form1());
+        Application.Run(new MainForm());
     }
 }

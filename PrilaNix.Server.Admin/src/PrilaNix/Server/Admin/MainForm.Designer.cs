@@ -1,6 +1,6 @@
 namespace PrilaNix.Server.Admin;
 
-partial class Form1
+partial class MainForm
 {
     private System.ComponentModel.IContainer components = null;
 

@@ -2,7 +2,7 @@ using PrilaNix.Contracts;
 
 namespace PrilaNix.Server.Admin;
 
-public partial class Form1 : Form
+public partial class MainForm : Form
 {
     private readonly TextBox _serverUrl = new() { Text = "http://localhost:5088/", Dock = DockStyle.Fill };
     private readonly TextBox _adminKey = new() { Text = "CHANGE-THIS-ADMIN-KEY", UseSystemPasswordChar = true, Dock = DockStyle.Fill };
@@ -15,7 +15,7 @@ public partial class Form1 : Form
     private readonly RichTextBox _configEditor = new() { Dock = DockStyle.Fill, Font = new Font("Consolas", 10) };
     private readonly PrilaNix.Core.OperationalLog _log = new("ServerAdmin");
 
-    public Form1()
+    public MainForm()
     {
         InitializeComponent();
         Text = "FENRATRA Backup Server - Administración";
