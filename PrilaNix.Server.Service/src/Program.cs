@@ -31,12 +31,12 @@ app.Use(async (context, next) =>
     // null key and passes without a header.
     var requiredKey = path.StartsWithSegments("/api/admin") ? serverOptions.AdminKey : path.StartsWithSegments("/api/agent") ? serverOptions.AgentKey : null;
     // This is only used when a key is required. For agent paths it is the agent header.
-    var headerName = path.StartsWithSegments("/api/admin") ? "X-FENRATRA-Admin-Key" : "X-FENRATRA-Agent-Key";
+    var headerName = path.StartsWithSegments("/api/admin") ? ApiHeaders.AdminKey : ApiHeaders.AgentKey;
     // A header sent more than once is treated as absent, so repeated key values are rejected
     // instead of one being picked.
     if (requiredKey is not null && (!context.Request.Headers.TryGetValue(headerName, out var value) || !KeyMatches(value.Count == 1 ? value[0] : null, requiredKey)))
     {
-        context.Response.StatusCode = 401;
+        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
         await context.Response.WriteAsJsonAsync(new ApiMessage("Invalid API key."));
         return;
     }
